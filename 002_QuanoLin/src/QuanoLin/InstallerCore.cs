@@ -1,0 +1,5 @@
+using System;
+using System.IO;
+using TalraRix;
+namespace QuanoLin { public static class InstallerCore {
+ public static string InstallBootstrap(string root, byte[] bytes, string expectedHash) { if(bytes==null||UpdateEngine.Sha256(bytes)!=expectedHash) throw new UpdateFailure("Ressource d’installation invalide."); UpdateEngine.AssertNoReparseAncestors(root); Directory.CreateDirectory(root); string destination=Path.Combine(root,"TalraRix.exe"), previous=destination+".previous"; UpdateEngine.AssertSingleLinkFile(destination); UpdateEngine.AssertSingleLinkFile(previous); string temp=destination+".new-"+Guid.NewGuid().ToString("N"); try{ using(var output=new FileStream(temp,FileMode.CreateNew,FileAccess.Write,FileShare.None)){ output.Write(bytes,0,bytes.Length); output.Flush(true);} if(UpdateEngine.FileHash(temp)!=expectedHash) throw new UpdateFailure("La copie de l’installeur a changé."); if(File.Exists(destination)) File.Replace(temp,destination,previous); else File.Move(temp,destination);} finally{ if(File.Exists(temp)) {UpdateEngine.AssertSingleLinkFile(temp); File.Delete(temp);} } return destination; }}}
