@@ -159,7 +159,7 @@ namespace TalraRix {
                 Require(legacyGameReceipt || manifest.buildId == (product == "game" ? "symeria-win-x64-" : "symeria-" + product + "-win-x64-") + manifest.version + "-" + manifest.sequence, "Identité de compilation invalide.");
                 Version minimum, installed;
                 Require(Version.TryParse(manifest.minimumLauncherVersion, out minimum) && Version.TryParse(launcherVersion, out installed) && installed >= minimum, "Une nouvelle version du launcher est nécessaire. Installe le nouvel installeur officiel.");
-                DateTimeOffset createdAt, expiresAt;
+                DateTimeOffset createdAt, expiresAt = default(DateTimeOffset);
                 Require(DateTimeOffset.TryParse(manifest.createdAt, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out createdAt) && DateTimeOffset.TryParse(manifest.expiresAt, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out expiresAt), "Dates de publication invalides.");
                 Require(expiresAt > createdAt && expiresAt - createdAt <= TimeSpan.FromDays(90), "Durée de publication invalide.");
                 if (requireFresh) { Require(createdAt <= DateTimeOffset.UtcNow.AddMinutes(10) && expiresAt > DateTimeOffset.UtcNow, "Le catalogue de mise à jour a expiré. Réessaie plus tard ou vérifie l’heure du PC."); }
