@@ -38,8 +38,6 @@ namespace StandIn
                 using (HttpListener listener = Serve(args[1], int.Parse(args[2])))
                 {
                     Console.WriteLine("Serving " + Path.GetFullPath(args[1]) + " on http://127.0.0.1:" + args[2] + "/");
-                    Console.ReadLine();
-                    // Without standard input (a background job), serve until killed.
                     System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
                 }
                 return 0;

@@ -155,12 +155,12 @@ namespace TalraRix
         public static string Bootstrap { get { return Path.Combine(LauncherRoot, "TalraRix.exe"); } }
         /// <summary>
         /// Builds the engine for the bootstrap's own package, kept under LauncherRoot in a
-        /// Bootstrap folder, using the embedded key text and the literal values as they stand.
+        /// Bootstrap folder, with the manifest address and key from BuildConfig.
         /// </summary>
         public static UpdateEngine BootstrapEngine()
         {
-            return new UpdateEngine(Path.Combine(LauncherRoot, "Bootstrap"), "https://releases.example/releases/bootstrap-manifest.json",
-                "<RSAKeyValue><Modulus>xNEj9aNN+WzNktWWSEBBolbpO0z7d8RwkQEsqI/Zz1QEAgLjTX3cJrdytASrz3Oj+d40O5lcaV2g6X72lzuVWrLlM4qYNjmKXV1timh4wGqzZZtINyGFoTjgav8vryVdoeNDpTqaO8qli/Ozoh7HehKqcZTHhGrmjVscdMJ1Gjh5NB9cc3cNNdfiRXqc5CiwsnBXIs3HQ2xFGtR7d1bXQO+rRIOEaP/2JHFTof84SHpq2ogPnxVNIeAsHhcA6LMqpCT/gMWGrEys/jKUrdliWMf4SDdBondFcEsenGuPdrndKgVEeF/nVC6mV7Xj0O/0A+6ehyL/sB7lg2VvAQePSMjiEsaT71ehyLqrMSRXSW+EIE5CyIrmIxhvdkYxfXuezdRofIFG3jca0ne6sxqE96wzvcR8DEPJnwxFZU4ltmc4uCaCh2G2OVvRswEUbldqGwbza+zG+bVN6mcFv7Kj6DwqEV7UtwNGCe5l60Uoi4ALRAJdrsOtOPTF4kFTzXmDMp7Na0vjSYpDygJkfI0cqJZrHeVFgare4sIpIuiYbG2L3xvy7ukdpzdOYF2pCICd+HhmDfqyw38EhqesvR/Xyn/aoyItfpCzuQof6yrs35QnsKhJMTXxSpJtXDByV7lgoQBV2a3Xd0RMiarDVL++pD84ElOXt/pKiTzWuBMhiI0=</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>",
+            return new UpdateEngine(Path.Combine(LauncherRoot, "Bootstrap"), BuildConfig.BootstrapManifestUrl,
+                BuildConfig.PublicKeyXml,
                 "preview", "0.2.0", BuildConfig.Development, "bootstrap");
         }
 
@@ -290,6 +290,7 @@ namespace TalraRix
                         // The mutex is only probed, so it is released at once and the launcher can
                         // take it later.
                         if (!free) { MessageBox.Show("Le launcher Astréon est déjà ouvert.", "Astréon"); return; } launcher.ReleaseMutex(); }
+                    if (args.Length > 0) BootstrapUpgrade.ReplaceFromOwnVerifiedPackage(Application.ExecutablePath);
                     Application.Run(new BootstrapWindow()); }
             } catch (Exception ex) { MessageBox.Show(ex is UpdateFailure ? ex.Message : "La vérification du launcher a échoué. Réessaie avec une connexion active.", "Astréon", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
         }
@@ -311,8 +312,8 @@ namespace TalraRix
         private async System.Threading.Tasks.Task Prepare()
         {
             string directory = Path.Combine(InstallPaths.LauncherRoot, "App");
-            UpdateEngine engine = new UpdateEngine(directory, "https://releases.example/releases/launcher-manifest.json",
-                "<RSAKeyValue><Modulus>xNEj9aNN+WzNktWWSEBBolbpO0z7d8RwkQEsqI/Zz1QEAgLjTX3cJrdytASrz3Oj+d40O5lcaV2g6X72lzuVWrLlM4qYNjmKXV1timh4wGqzZZtINyGFoTjgav8vryVdoeNDpTqaO8qli/Ozoh7HehKqcZTHhGrmjVscdMJ1Gjh5NB9cc3cNNdfiRXqc5CiwsnBXIs3HQ2xFGtR7d1bXQO+rRIOEaP/2JHFTof84SHpq2ogPnxVNIeAsHhcA6LMqpCT/gMWGrEys/jKUrdliWMf4SDdBondFcEsenGuPdrndKgVEeF/nVC6mV7Xj0O/0A+6ehyL/sB7lg2VvAQePSMjiEsaT71ehyLqrMSRXSW+EIE5CyIrmIxhvdkYxfXuezdRofIFG3jca0ne6sxqE96wzvcR8DEPJnwxFZU4ltmc4uCaCh2G2OVvRswEUbldqGwbza+zG+bVN6mcFv7Kj6DwqEV7UtwNGCe5l60Uoi4ALRAJdrsOtOPTF4kFTzXmDMp7Na0vjSYpDygJkfI0cqJZrHeVFgare4sIpIuiYbG2L3xvy7ukdpzdOYF2pCICd+HhmDfqyw38EhqesvR/Xyn/aoyItfpCzuQof6yrs35QnsKhJMTXxSpJtXDByV7lgoQBV2a3Xd0RMiarDVL++pD84ElOXt/pKiTzWuBMhiI0=</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>",
+            UpdateEngine engine = new UpdateEngine(directory, BuildConfig.LauncherManifestUrl,
+                BuildConfig.PublicKeyXml,
                 "preview", "0.2.1", BuildConfig.Development, "launcher");
             await System.Threading.Tasks.Task.Run(delegate
             {
