@@ -20,6 +20,9 @@ namespace Tests
                 SyncedGame synced = ReleaseSync.SynchronizeGame(engine, site.Url("manifest.json"), true, false, null, CancellationToken.None);
                 Assert.Equal("1.0.0", synced.Release.Manifest.version);
                 Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(synced.Executable));
+                // A repair installs again even when the install verifies.
+                Assert.Equal(synced.Executable, ReleaseSync.EnsureInstalled(engine, synced.Release, false, null, CancellationToken.None));
+                Assert.NotEqual(synced.Executable, ReleaseSync.EnsureInstalled(engine, synced.Release, true, null, CancellationToken.None));
 
                 // The server behind the feed requires another build on both attempts.
                 UpdateEngine fresh = site.GameEngine("fresh");
