@@ -64,7 +64,7 @@ namespace StandIn
                 {
                     string relative = file.Substring(root.Length).Replace(Path.DirectorySeparatorChar, '/');
                     byte[] bytes = File.ReadAllBytes(file);
-                    zip.CreateEntryFromFile(file, relative);
+                    using (Stream entry = zip.CreateEntry(relative).Open()) entry.Write(bytes, 0, bytes.Length);
                     files.Add(new Dictionary<string, object> { { "path", relative }, { "size", bytes.LongLength }, { "sha256", Sha256(bytes) } });
                 }
             byte[] archive = File.ReadAllBytes(archivePath);
