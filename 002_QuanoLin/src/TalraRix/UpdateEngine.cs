@@ -325,8 +325,7 @@ namespace TalraRix {
 
         private IDisposable AcquireOperation() {
             string file = Inside(root, "update.lock");
-            AssertSingleLinkFile(file);
-            try { return new FileStream(file, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
+            try { AssertSingleLinkFile(file); return new FileStream(file, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
             catch (IOException) { throw new UpdateFailure("Une autre mise à jour utilise cette installation. Réessaie après sa fermeture."); }
         }
 
