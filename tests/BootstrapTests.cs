@@ -62,5 +62,26 @@ namespace Tests
                 Assert.Equal(new byte[] { 0 }, File.ReadAllBytes(InstallPaths.Bootstrap + ".previous"));
             }
         }
+
+        [Fact]
+        public void TheHelperStartedWithWaitParentReplacesTheBootstrap()
+        {
+            using (Site site = PublishBootstrap())
+            {
+                UpdateEngine engine = InstallPaths.BootstrapEngine();
+                VerifiedRelease release = engine.FetchRelease(CancellationToken.None);
+                string installed = ReleaseSync.EnsureInstalled(engine, release, false, null, CancellationToken.None);
+                int parent;
+                using (Process gone = Process.Start("true")) { gone.WaitForExit(); parent = gone.Id; }
+                using (Process helper = Process.Start(new ProcessStartInfo(Path.Combine(Path.GetDirectoryName(installed), "SymeriaBootstrapUpdater.exe"), "--wait-parent " + parent + " 0") { UseShellExecute = false }))
+                {
+                    // The helper's window stays open with a display and fails without one, so only the replacement is awaited.
+                    Stopwatch clock = Stopwatch.StartNew();
+                    while (!BootstrapUpgrade.IsCurrent(release) && !helper.HasExited && clock.Elapsed < TimeSpan.FromSeconds(60)) Thread.Sleep(200);
+                    try { helper.Kill(); } catch (InvalidOperationException) { }
+                }
+                Assert.True(BootstrapUpgrade.IsCurrent(release));
+            }
+        }
     }
 }
