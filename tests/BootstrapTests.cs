@@ -75,7 +75,7 @@ namespace Tests
                 using (Process gone = Process.Start("true")) { gone.WaitForExit(); parent = gone.Id; }
                 using (Process helper = Process.Start(new ProcessStartInfo(Path.Combine(Path.GetDirectoryName(installed), "SymeriaBootstrapUpdater.exe"), "--wait-parent " + parent + " 0") { UseShellExecute = false }))
                 {
-                    // The helper's window stays open with a display and fails without one, so only the replacement is awaited.
+                    // After the replacement the helper's window stays open, so only the replacement is awaited.
                     Stopwatch clock = Stopwatch.StartNew();
                     while (!BootstrapUpgrade.IsCurrent(release) && !helper.HasExited && clock.Elapsed < TimeSpan.FromSeconds(60)) Thread.Sleep(200);
                     try { helper.Kill(); } catch (InvalidOperationException) { }
