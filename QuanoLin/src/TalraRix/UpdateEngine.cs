@@ -298,8 +298,8 @@ namespace TalraRix {
             DriveInfo drive = new DriveInfo(Path.GetPathRoot(root));
             long needed = release.Manifest.archive.size + release.Manifest.files.Sum(f => f.size) + 200L * 1024 * 1024;
             Require(drive.AvailableFreeSpace >= needed, "Espace disque insuffisant pour installer cette version.");
-            string token2 = Guid.NewGuid().ToString("N").Substring(0, 8);
-            string staging = Inside(root, "staging-" + token2);
+            string installId = Guid.NewGuid().ToString("N").Substring(0, 8);
+            string staging = Inside(root, "staging-" + installId);
             Directory.CreateDirectory(staging);
             string archive = Inside(staging, "release.zip");
             string content = Inside(staging, "content");
@@ -310,7 +310,7 @@ namespace TalraRix {
                 ExtractVerified(archive, content, release.Manifest, progress, token);
                 VerifyDirectory(content, release.Manifest, progress, token);
                 token.ThrowIfCancellationRequested();
-                string releaseFolder = "release-" + release.Manifest.sequence + "-" + release.Digest.Substring(0, 12) + "-" + token2;
+                string releaseFolder = "release-" + release.Manifest.sequence + "-" + release.Digest.Substring(0, 12) + "-" + installId;
                 string destination = Inside(Path.Combine(root, "versions"), releaseFolder);
                 Directory.Move(content, destination);
                 string manifestName = release.Digest + ".json";
